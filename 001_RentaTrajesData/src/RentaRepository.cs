@@ -486,7 +486,7 @@ ORDER BY r.created_at DESC, CAST(r.folio AS INTEGER) DESC;";
     /// This always inserts a new client row and never reuses an existing client with the same name
     /// or phone.
     /// </summary>
-    private static long InsertCliente(SqliteConnection cn, Cliente c)
+    internal static long InsertCliente(SqliteConnection cn, Cliente c)
     {
         using var cmd = cn.CreateCommand();
         cmd.CommandText = @"INSERT INTO clientes
