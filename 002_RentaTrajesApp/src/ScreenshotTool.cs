@@ -200,8 +200,8 @@ namespace RentaTrajes.App
                 if (d != null) rentas.ActualizarEstadoPedido(d.Renta.Id, e);
             }
             long uid = AppSession.Current!.Id;
-            Estatus("1", EstadoPedido.Pendiente);
-            Estatus("2", EstadoPedido.Sastreria);
+            Estatus("1", EstadoPedido.Apartado);
+            Estatus("2", EstadoPedido.Medido);
             Estatus("3", EstadoPedido.Entregado);
             // una renta para mañana, sin cambio de estado
             var c0 = new Cliente { Nombre = "ROBERTO", ApellidoPaterno = "DIAZ", Telefono = "4775556677", Colonia = "CENTRO", Direccion = "AV. JUAREZ 100" };
@@ -213,7 +213,7 @@ namespace RentaTrajes.App
                 Subtotal = 1100m, Total = 700m, CreatedBy = uid,
                 Items = { new RentaItem { Cantidad = 1, Descripcion = "TRAJE GRIS OXFORD", Importe = 1100m } }
             };
-            rentas.CrearRenta(c0, r0, abono: 400m);
+            rentas.CrearRenta(c0, r0, abonoInicial: 400m);
             // una renta ya ENTREGADA (sale por el último botón de Pedidos)
             var c1 = new Cliente { Nombre = "SOFIA", ApellidoPaterno = "GOMEZ", Telefono = "4778889900", Colonia = "JARDINES", Direccion = "AV. JUAREZ 100" };
             var r1 = new Renta
@@ -225,7 +225,7 @@ namespace RentaTrajes.App
             };
             // Paid in full, so Total is 0; CrearRenta returns the new id, which is used directly
             // for the status change.
-            long idEnt = rentas.CrearRenta(c1, r1, abono: 1500m);
+            long idEnt = rentas.CrearRenta(c1, r1, abonoInicial: 1500m);
             rentas.ActualizarEstadoPedido(idEnt, EstadoPedido.Entregado);
         }
 

@@ -166,7 +166,7 @@ internal static class SmokeTest
             };
             long ridP = repo.CrearRenta(cliP, rentaP, 600);
             var nuevo = repo.BuscarPorFolio(folioP);
-            P($"[24b] Estatus inicial => {nuevo!.Renta.EstadoPedido} {(nuevo.Renta.EstadoPedido == EstadoPedido.Pendiente ? "OK" : "FALLO")}");
+            P($"[24b] Estatus inicial => {nuevo!.Renta.EstadoPedido} {(nuevo.Renta.EstadoPedido == EstadoPedido.Apartado ? "OK" : "FALLO")}");
             repo.ActualizarEstadoPedido(ridP, EstadoPedido.Listo);
             var despues = repo.BuscarPorFolio(folioP);
             P($"[24c] ActualizarEstadoPedido(Listo) => {despues!.Renta.EstadoPedido} {(despues.Renta.EstadoPedido == EstadoPedido.Listo ? "OK" : "FALLO")}");

@@ -105,7 +105,7 @@ public partial class TicketPreviewWindow : Window
     }
 
     /// <summary>Una muestra con datos de muestra, para ver el ticket en vivo sin capturar una renta real.
-    /// Trae el recibo en copia completa y en copia del CURSAD, que son las dos versiones que se
+    /// Trae el recibo en copia del cliente y en copia de la tienda, que son las dos versiones que se
     /// imprimen. No guarda nada.</summary>
     public static TicketPreviewWindow Muestra()
     {
@@ -125,10 +125,10 @@ public partial class TicketPreviewWindow : Window
             },
         };
         const decimal abono = 300m;
-        string completa = TicketBuilder.Renta(renta, cliente, abono, TicketCopia.Completa);
-        string cursad = TicketBuilder.Renta(renta, cliente, abono, TicketCopia.Cursad);
+        string copiaCliente = TicketBuilder.Renta(renta, cliente, abono, TicketCopia.Cliente);
+        string copiaTienda = TicketBuilder.Renta(renta, cliente, abono, TicketCopia.Tienda);
         // El folio lleva su código de barras igual que el recibo real.
-        return new TicketPreviewWindow("Vista previa · ticket de muestra", new[] { completa, cursad }, renta.Folio);
+        return new TicketPreviewWindow("Vista previa · ticket de muestra", new[] { copiaCliente, copiaTienda }, renta.Folio);
     }
 
     /// <summary>Un texto del ticket en fuente monoespaciada, de solo lectura, en negro sobre blanco

@@ -176,7 +176,7 @@ public partial class AbonosView : UserControl
         // Both copies carry the same data and differ only in the copy marker, which gives the
         // two-copy receipt.
         var copiaCliente = TicketBuilder.Abono(renta, cliente, monto, nuevoSaldo, TicketCopia.Cliente, 0);
-        var copiaNegocio = TicketBuilder.Abono(renta, cliente, monto, nuevoSaldo, TicketCopia.Negocio, 0);
+        var copiaNegocio = TicketBuilder.Abono(renta, cliente, monto, nuevoSaldo, TicketCopia.Tienda, 0);
         var win = new TicketPreviewWindow(
             $"Abono · Folio {renta.Folio} · Saldo {nuevoSaldo:C0}",
             new[] { copiaCliente, copiaNegocio }, null, null) { Owner = Window.GetWindow(this) };
@@ -200,7 +200,7 @@ public partial class AbonosView : UserControl
         // A reprint builds the full rental ticket with the amount paid so far, not a payment
         // ticket.
         var copiaCliente = TicketBuilder.Renta(renta, cliente, pagado, TicketCopia.Cliente, 0);
-        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pagado, TicketCopia.Negocio, 0);
+        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pagado, TicketCopia.Tienda, 0);
         var win = new TicketPreviewWindow(
             $"Ticket · Folio {renta.Folio} · Saldo {_actual.Saldo:C0}",
             new[] { copiaCliente, copiaNegocio }, renta.Folio, null)

@@ -31,7 +31,7 @@ public partial class CatalogoView : UserControl
         Grid.SelectionChanged -= Grid_SelectionChanged;
 
         // The list is materialized once; the grid shows this snapshot until the next reload.
-        Grid.ItemsSource = _repo.Listar(incluirInactivas: false)
+        Grid.ItemsSource = _repo.Listar(soloActivas: true)
                                .Select(p => new Fila
                                {
                                    Id = p.Id,

@@ -28,8 +28,8 @@ public partial class ConfiguracionView : UserControl
         TxtLicMaquina.Text = "Código de esta computadora: " + App.License.CodigoDeMaquina();
         TxtVersion.Text = "Versión instalada: " + UpdateChecker.Actual().ToString(3);
         TxtLicEstado.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[
-            r.State == Enginerd.Licensing.LicenseState.Valid ? "Ok" :
-            r.State == Enginerd.Licensing.LicenseState.Trial ? "Text" : "Danger"];
+            r.State == Valsarix.Licensing.LicenseState.Valid ? "Ok" :
+            r.State == Valsarix.Licensing.LicenseState.Trial ? "Text" : "Danger"];
     }
 
     private async void Actualizaciones_Click(object sender, RoutedEventArgs e)

@@ -302,7 +302,7 @@ public partial class NuevaRentaView : UserControl
             Descuento = descuento,
             DescuentoPct = descPct,
             Total = total - pago,                                                       // SALDO
-            Estado = EstadoRenta.Pendiente,
+            Estado = EstadoRenta.Activa,
             CreatedBy = AppSession.Current.Id,
             Items = items,
         };
@@ -334,7 +334,7 @@ public partial class NuevaRentaView : UserControl
             Descuento = descuento,
             DescuentoPct = descPct,
             Total = total - _pagadoPrevio,                                             // SALDO restante
-            Estado = EstadoRenta.Pendiente,
+            Estado = EstadoRenta.Activa,
             Items = items,
         };
 
@@ -347,7 +347,7 @@ public partial class NuevaRentaView : UserControl
     private ResultadoPreview Imprimir(string titulo, Renta renta, Cliente cliente, decimal pago, System.Func<bool>? commit = null)
     {
         var copiaCliente = TicketBuilder.Renta(renta, cliente, pago, TicketCopia.Cliente, 0);
-        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pago, TicketCopia.Negocio, 0);
+        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pago, TicketCopia.Tienda, 0);
         var preview = new TicketPreviewWindow(titulo, new[] { copiaCliente, copiaNegocio }, renta.Folio, commit) { Owner = Window.GetWindow(this) };
         preview.ShowDialog();
         return preview.Resultado;
