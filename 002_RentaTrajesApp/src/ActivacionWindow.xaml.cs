@@ -19,7 +19,6 @@ public partial class ActivacionWindow : Window
         var r = App.License.Activar(TxtCodigo.Text);
         TxtEstado.Text = r.Mensaje;
         if (r.State != LicenseState.Valid) return;
-        MessageBox.Show(r.Mensaje, "Licencia", MessageBoxButton.OK, MessageBoxImage.Information);
         if (ComponentDispatcher.IsThreadModal) DialogResult = true;
         else Close();
     }
