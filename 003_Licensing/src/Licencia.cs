@@ -11,7 +11,10 @@ public sealed record LicenseResult(LicenseState State, string Mensaje, LicenseTo
 /// </summary>
 public sealed class Licencia
 {
-    /// <summary>Llave publica Ed25519 con la que se firman los codigos de activacion.</summary>
+    /// <summary>
+    /// Llave publica Ed25519 que verifica los codigos de activacion. La del fabricante no esta
+    /// disponible: esta es la mitad publica de un par generado una vez, cuya mitad privada se desecho.
+    /// </summary>
     private const string LlavePublica = "bjjtJyWAm39kk+pAg2CrvdRyp508bVkVmEWEVzYh8Bw=";
 
     private readonly string _codigoPath;
