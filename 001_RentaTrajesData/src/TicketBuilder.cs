@@ -26,7 +26,7 @@ public static class TicketBuilder
         sb.AppendLine(Center(copia == TicketCopia.Cliente ? "-- COPIA CLIENTE --" : "-- COPIA TIENDA --", ancho));
         sb.AppendLine(Sep(ancho));
         sb.AppendLine($"FOLIO: {r.Folio}");
-        sb.AppendLine($"Registro:   {r.CreatedAt:dd/MM/yyyy HH:mm}");
+        sb.AppendLine($"Registro:   {r.FechaRegistro:dd/MM/yyyy HH:mm}");
         sb.AppendLine($"Evento:     {r.FechaRenta:dd/MM/yyyy}");
         sb.AppendLine($"Devolucion: {r.FechaEntrega:dd/MM/yyyy}");
         sb.AppendLine(Sep(ancho));

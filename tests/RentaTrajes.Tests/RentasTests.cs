@@ -48,6 +48,12 @@ public class RentasTests
 
         r.Descuento = 0;
         Assert.DoesNotContain("Descuento", TicketBuilder.Renta(r, c, 500, TicketCopia.Cliente, 40));
+
+        var db = TestDb.Nueva();
+        var repo = new RentaRepository(db);
+        repo.CrearRenta(new Cliente { Nombre = "ANA" }, new Renta { Folio = "6", FechaRegistro = new DateTime(2026, 1, 5, 10, 30, 0), CreatedBy = TestDb.Admin(db) }, 0);
+        var det = repo.BuscarPorFolio("6")!;
+        Assert.Contains("Registro:   05/01/2026 10:30", TicketBuilder.Renta(det.Renta, det.Cliente, 0, TicketCopia.Cliente, 40));
     }
 
     [Fact]

@@ -15,6 +15,7 @@ public partial class NuevaRentaView : UserControl
     private long _editRentaId;   // 0 = nueva, >0 = editar esta renta
     private long _editClienteId;
     private decimal _pagadoPrevio;
+    private System.DateTime _fechaRegistro;
 
     public NuevaRentaView()
     {
@@ -82,6 +83,7 @@ public partial class NuevaRentaView : UserControl
         _editRentaId = det.Renta.Id;
         _editClienteId = det.Cliente.Id;
         _pagadoPrevio = det.Pagado;
+        _fechaRegistro = det.Renta.FechaRegistro;
 
         TxtNombre.Text = det.Cliente.Nombre;
         TxtApellidos.Text = string.Join(' ', new[] { det.Cliente.ApellidoPaterno, det.Cliente.ApellidoMaterno }.Where(s => !string.IsNullOrWhiteSpace(s)));
@@ -296,6 +298,7 @@ public partial class NuevaRentaView : UserControl
         {
             Folio = TxtFolio.Tag as string ?? _repo.SiguienteFolio(),
             Evento = TxtEvento.Text.Trim().ToUpperInvariant(),
+            FechaRegistro = _fechaRegistro,
             FechaRenta = DpRenta.SelectedDate ?? System.DateTime.Today,
             FechaEntrega = DpEntrega.SelectedDate ?? System.DateTime.Today,
             Subtotal = subtotal,
