@@ -17,7 +17,7 @@ namespace RentaTrajes.App
         {
             // Every run starts with its own database and a 15-day license in the temp folder, so
             // the views have data and a license to read.
-            App.UseDb(new Database(null));
+            App.UseDb(new Database(Path.Combine(Path.GetTempPath(), "rt_shot")));
             App.Db!.Initialize();
             App.UseLicense(Licencia.Crear(Path.Combine(Path.GetTempPath(), "rt_lic_shot"), dias: 15));
             new ConfigRepository(App.Db).CargarShopInfo();
