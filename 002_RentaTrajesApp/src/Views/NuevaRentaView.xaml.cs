@@ -298,7 +298,6 @@ public partial class NuevaRentaView : UserControl
         {
             Folio = TxtFolio.Tag as string ?? _repo.SiguienteFolio(),
             Evento = TxtEvento.Text.Trim().ToUpperInvariant(),
-            FechaRegistro = _fechaRegistro,
             FechaRenta = DpRenta.SelectedDate ?? System.DateTime.Today,
             FechaEntrega = DpEntrega.SelectedDate ?? System.DateTime.Today,
             Subtotal = subtotal,
@@ -331,6 +330,7 @@ public partial class NuevaRentaView : UserControl
             Id = _editRentaId,
             Folio = TxtFolio.Tag as string ?? "",
             Evento = TxtEvento.Text.Trim().ToUpperInvariant(),
+            FechaRegistro = _fechaRegistro,
             FechaRenta = DpRenta.SelectedDate ?? System.DateTime.Today,
             FechaEntrega = DpEntrega.SelectedDate ?? System.DateTime.Today,
             Subtotal = subtotal,
