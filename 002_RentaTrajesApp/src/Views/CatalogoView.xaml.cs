@@ -31,7 +31,8 @@ public partial class CatalogoView : UserControl
         Grid.SelectionChanged -= Grid_SelectionChanged;
 
         // The list is materialized once; the grid shows this snapshot until the next reload.
-        Grid.ItemsSource = _repo.Listar(soloActivas: true)
+        // Inactive garments are listed too, so they can be edited and reactivated.
+        Grid.ItemsSource = _repo.Listar(soloActivas: false)
                                .Select(p => new Fila
                                {
                                    Id = p.Id,
