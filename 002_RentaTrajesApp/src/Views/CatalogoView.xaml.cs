@@ -102,7 +102,11 @@ public partial class CatalogoView : UserControl
         bool activo = ChkActivo.IsChecked == true;
 
         if (_editandoId == 0)
-            _repo.Add(nombre, precio);
+        {
+            // Add always stores the garment as active; an unchecked box is applied right after.
+            long id = _repo.Add(nombre, precio);
+            if (!activo) _repo.Update(id, nombre, precio, activo);
+        }
         else
             _repo.Update(_editandoId, nombre, precio, activo);
 
