@@ -153,11 +153,13 @@ public partial class AbonosView : UserControl
 
         // Try the current culture first, then invariant, so both "1.500,50" and "1,500.50" style
         // input can parse. NumberStyles.Any also accepts a currency symbol and thousands
-        // separators.
-        if (!decimal.TryParse(TxtMonto.Text, System.Globalization.NumberStyles.Any,
+        // separators, taken only in groups of three digits.
+        if (!(decimal.TryParse(TxtMonto.Text, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.CurrentCulture, out var monto)
-            && !decimal.TryParse(TxtMonto.Text, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out monto))
+                && Importe.GruposValidos(TxtMonto.Text, System.Globalization.CultureInfo.CurrentCulture))
+            && !(decimal.TryParse(TxtMonto.Text, System.Globalization.NumberStyles.Any,
+                System.Globalization.CultureInfo.InvariantCulture, out monto)
+                && Importe.GruposValidos(TxtMonto.Text, System.Globalization.CultureInfo.InvariantCulture)))
         {
             Msg("Escribe un monto válido.");
             return;

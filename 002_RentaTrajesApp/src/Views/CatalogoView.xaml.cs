@@ -135,11 +135,11 @@ public partial class CatalogoView : UserControl
     /// <summary>
     /// Tries the user's culture first and falls back to the invariant one, so "12,5" and "12.5" can
     /// both be read depending on settings. NumberStyles.Any also accepts currency symbols and
-    /// thousands separators.
+    /// thousands separators, taken only in groups of three digits.
     /// </summary>
     private static bool ParseDecimal(string s, out decimal v)
-        => decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v)
-        || decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v);
+        => decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v) && Importe.GruposValidos(s, CultureInfo.CurrentCulture)
+        || decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v) && Importe.GruposValidos(s, CultureInfo.InvariantCulture);
 
     private void Error(string msg)
     {

@@ -22,9 +22,11 @@ public partial class GastosView : UserControl
         var concepto = TxtConcepto.Text.Trim();
         if (string.IsNullOrWhiteSpace(concepto)) { TxtMsg.Text = "Escribe el concepto."; return; }
         // The amount is parsed with the current culture first, then the invariant culture, so
-        // "150.50" and the local format are both accepted.
-        if (!decimal.TryParse(TxtMonto.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var monto)
-            && !decimal.TryParse(TxtMonto.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out monto))
+        // "150.50" and the local format are both accepted; thousands separators only in groups of three.
+        if (!(decimal.TryParse(TxtMonto.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var monto)
+                && Importe.GruposValidos(TxtMonto.Text, CultureInfo.CurrentCulture))
+            && !(decimal.TryParse(TxtMonto.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out monto)
+                && Importe.GruposValidos(TxtMonto.Text, CultureInfo.InvariantCulture)))
         { TxtMsg.Text = "Monto inválido."; return; }
         // Zero and negative amounts are rejected, so a stored expense is always positive.
         if (monto <= 0) { TxtMsg.Text = "El monto debe ser mayor a cero."; return; }

@@ -388,12 +388,14 @@ public partial class NuevaRentaView : UserControl
     }
 
     /// <summary>
-    /// Tries the current culture first, then invariant, so "1,5" and "1.5" both parse. Text that
-    /// doesn't parse counts as 0.
+    /// Tries the current culture first, then invariant, so "1,5" and "1.5" both parse; thousands
+    /// separators count only in groups of three digits. Text that doesn't parse counts as 0.
     /// </summary>
     private static decimal ParseDecimal(string? s)
         => decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var v)
+                && Importe.GruposValidos(s, System.Globalization.CultureInfo.CurrentCulture)
             || decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v)
+                && Importe.GruposValidos(s, System.Globalization.CultureInfo.InvariantCulture)
             ? v : 0;
 
     private void Error(string msg) { TxtMsg.Text = msg; TxtMsg.Visibility = Visibility.Visible; }
