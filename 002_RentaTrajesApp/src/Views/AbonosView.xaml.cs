@@ -19,6 +19,8 @@ public partial class AbonosView : UserControl
     private void Buscar_Click(object sender, RoutedEventArgs e)
     {
         TxtBuscarMsg.Text = "";
+        // A previous multi-match hint may have left the muted brush; each search starts on Danger.
+        TxtBuscarMsg.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Danger"];
         _actual = null;
         // Hide both panels first so a failed or new search never leaves the previous rental's
         // detail or result list on screen.
