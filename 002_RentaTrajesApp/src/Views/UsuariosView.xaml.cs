@@ -119,9 +119,10 @@ public partial class UsuariosView : UserControl
         if (!_repo.Delete(_editandoId))
         {
             // Tiene ventas/movimientos registrados → no se borra (para no romper el
-            // historial), pero se desactiva para que no pueda entrar.
-            _repo.Update(_editandoId, TxtNombre.Text.Trim(),
-                CmbRol.SelectedIndex == 1 ? RolUsuario.Admin : RolUsuario.Trabajador, false, null);
+            // historial), pero se desactiva para que no pueda entrar. The stored name and role are
+            // kept; unsaved edits in the form are not applied.
+            var u = _repo.GetAll().First(x => x.Id == _editandoId);
+            _repo.Update(_editandoId, u.Nombre, u.Rol, false, null);
             MessageBox.Show("El usuario tiene movimientos registrados, así que se DESACTIVÓ " +
                             "en lugar de borrarse (para no perder el historial).", "Desactivado",
                 MessageBoxButton.OK, MessageBoxImage.Information);
