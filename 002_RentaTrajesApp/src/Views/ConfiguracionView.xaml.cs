@@ -152,12 +152,18 @@ public partial class ConfiguracionView : UserControl
             // The extension is lower-cased so "logo.PNG" and "logo.png" end up as the same file
             // name.
             string destino = Path.Combine(dir, "logo" + Path.GetExtension(dlg.FileName).ToLowerInvariant());
-            // Si ya había uno con otra extensión, se borra para no dejar basura.
-            foreach (var viejo in Directory.GetFiles(dir, "logo.*"))
-                try { File.Delete(viejo); } catch { }
-            // Overwrite is allowed because a logo with the same extension may have survived the
-            // cleanup above.
-            File.Copy(dlg.FileName, destino, true);
+            // Picking the logo file that is already in place needs no copy (nor its deletion).
+            if (!string.Equals(Path.GetFullPath(dlg.FileName), Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase))
+            {
+                // Si ya había uno con otra extensión, se borra para no dejar basura; the saved logo
+                // stays until Guardar_Click stores the new path.
+                foreach (var viejo in Directory.GetFiles(dir, "logo.*"))
+                    if (!string.Equals(viejo, ShopInfo.LogoPath, StringComparison.OrdinalIgnoreCase))
+                        try { File.Delete(viejo); } catch { }
+                // Overwrite is allowed because a logo with the same extension may have survived the
+                // cleanup above.
+                File.Copy(dlg.FileName, destino, true);
+            }
             _logoPath = destino;
             MostrarLogo();
         }
