@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Text;
-using System.Linq;
 
 namespace RentaTrajes.Data;
 
@@ -100,7 +97,7 @@ public static class TicketBuilder
         sb.AppendLine(Sep(ancho));
         sb.AppendLine($"FOLIO: {r.Folio}");
         // This is the time of printing, so a reprint shows the reprint time, not the payment time.
-        sb.AppendLine($"Fecha: {System.DateTime.Now:dd/MM/yyyy HH:mm}");
+        sb.AppendLine($"Fecha: {DateTime.Now:dd/MM/yyyy HH:mm}");
         sb.AppendLine("CLIENTE: " + c.NombreCompleto);
         sb.AppendLine(Sep(ancho));
         sb.AppendLine(Row("Abono:", Money(monto), ancho));
@@ -109,7 +106,7 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string Corte(Corte c, System.Collections.Generic.IEnumerable<RentaResumen> rentas, System.Collections.Generic.IEnumerable<Gasto> gastos, string usuario, int ancho = 0)
+    public static string Corte(Corte c, IEnumerable<RentaResumen> rentas, IEnumerable<Gasto> gastos, string usuario, int ancho = 0)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
@@ -118,7 +115,7 @@ public static class TicketBuilder
         sb.AppendLine(Sep(ancho));
         sb.AppendLine($"Del:  {c.Desde:dd/MM/yyyy}");
         sb.AppendLine($"Al:   {c.Hasta:dd/MM/yyyy}");
-        sb.AppendLine($"Impreso: {System.DateTime.Now:dd/MM/yyyy HH:mm}");
+        sb.AppendLine($"Impreso: {DateTime.Now:dd/MM/yyyy HH:mm}");
         if (!string.IsNullOrWhiteSpace(usuario)) sb.AppendLine($"Cajero:  {usuario}");
         sb.AppendLine(Sep(ancho));
         sb.AppendLine(Row("Rentas nuevas:", c.RentasNuevas.ToString(), ancho));
@@ -150,14 +147,14 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string CuentasPorCobrar(System.Collections.Generic.IEnumerable<CuentaPorCobrar> cuentas, int ancho = 0)
+    public static string CuentasPorCobrar(IEnumerable<CuentaPorCobrar> cuentas, int ancho = 0)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
         Encabezado(sb, ancho);
         sb.AppendLine(Center("CUENTAS POR COBRAR", ancho));
         sb.AppendLine(Sep(ancho));
-        sb.AppendLine($"Impreso: {System.DateTime.Now:dd/MM/yyyy HH:mm}");
+        sb.AppendLine($"Impreso: {DateTime.Now:dd/MM/yyyy HH:mm}");
         sb.AppendLine(Sep(ancho));
         var lista = cuentas.ToList();
         // This total is summed from the rows printed here, not taken from a stored figure.
@@ -178,14 +175,14 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string ListaPreparacion(System.Collections.Generic.IEnumerable<Pedido> pedidos, string filtro, int ancho = 0)
+    public static string ListaPreparacion(IEnumerable<Pedido> pedidos, string filtro, int ancho = 0)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
         Encabezado(sb, ancho);
         sb.AppendLine(Center("LISTA DE PREPARACION", ancho));
         sb.AppendLine(Sep(ancho));
-        sb.AppendLine($"Impreso: {System.DateTime.Now:dd/MM/yyyy HH:mm}");
+        sb.AppendLine($"Impreso: {DateTime.Now:dd/MM/yyyy HH:mm}");
         foreach (var l in Wrap("Filtro: " + (string.IsNullOrWhiteSpace(filtro) ? "Todos" : filtro), ancho))
             sb.AppendLine(l);
         sb.AppendLine(Sep(ancho));
@@ -208,7 +205,7 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string CorteTurno(CorteTurno c, System.Collections.Generic.IEnumerable<RentaResumen> rentas, System.Collections.Generic.IEnumerable<Gasto> gastos, int ancho = 0)
+    public static string CorteTurno(CorteTurno c, IEnumerable<RentaResumen> rentas, IEnumerable<Gasto> gastos, int ancho = 0)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
@@ -311,7 +308,7 @@ public static class TicketBuilder
             // Blank lines in the source text are kept as blank output lines.
             if (bruto.Length == 0) { yield return ""; continue; }
             // Se corta por PALABRAS; una palabra mayor al ancho se deja sola en su línea.
-            var linea = new System.Text.StringBuilder();
+            var linea = new StringBuilder();
             foreach (var palabra in bruto.Split(' '))
             {
                 if (linea.Length == 0) linea.Append(palabra);
