@@ -125,7 +125,7 @@ internal static class SmokeTest
 
             P("[20] Ticket tienda con pagaré => " + (copiaTienda.Contains("DEVOLVER") ? "OK" : "FALLO"));
             string corteTxt = TicketBuilder.Corte(corte, rep.RentasEnRango(DateTime.Today, DateTime.Today),
-                                                  gastos.Rango(DateTime.Today, DateTime.Today), "ADMIN", 0);
+                                                  gastos.Rango(DateTime.Today, DateTime.Today), "ADMIN", TicketBuilder.AnchoDefault);
             P("[21] Reporte corte (encabezado+folio+neto) => " +
               (corteTxt.Contains("CORTE DE CAJA") && corteTxt.Contains("FOLIOS DEL PERIODO") && corteTxt.Contains("NETO") ? "OK" : "FALLO"));
             // This reads the setup.admin_pendiente flag. On a new database it is expected to be
@@ -194,7 +194,7 @@ internal static class SmokeTest
               $"{(tot >= 1 && conSaldo >= 1 && hoy >= 1 && listos == 1 ? "OK" : "FALLO")}");
 
             // [24f] Lista de preparación
-            string lpPlain = TicketBuilder.ListaPreparacion(repo.Pedidos(null), "Todos", 0);
+            string lpPlain = TicketBuilder.ListaPreparacion(repo.Pedidos(null), "Todos", TicketBuilder.AnchoDefault);
             P("[24f] ListaPreparacion => " + (lpPlain.Contains("LISTA DE PREPARACION") && lpPlain.Contains("[ ]") && lpPlain.Contains("NOTA:") ? "OK" : "FALLO"));
 
             // --- Licencia (usa la llave privada de desarrollo si existe) ---

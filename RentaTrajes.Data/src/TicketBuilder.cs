@@ -13,10 +13,10 @@ public static class TicketBuilder
     /// Builds the rental receipt. The store copy adds the ID-custody note, the promissory text and
     /// the signature line. The customer copy adds the centered footer instead.
     /// </summary>
-    public static string Renta(Renta r, Cliente c, decimal abono, TicketCopia copia, int ancho = 0)
+    public static string Renta(Renta r, Cliente c, decimal abono, TicketCopia copia, int ancho = AnchoDefault)
     {
-        // Zero or any negative width falls back to the width saved in the shop settings, so the
-        // default argument and AnchoDefault both mean "use the setting".
+        // AnchoDefault (0), the default argument, or any negative width falls back to the width
+        // saved in the shop settings.
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
         Encabezado(sb, ancho);
@@ -87,7 +87,7 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string Abono(Renta r, Cliente c, decimal monto, decimal saldoNuevo, TicketCopia copia, int ancho = 0)
+    public static string Abono(Renta r, Cliente c, decimal monto, decimal saldoNuevo, TicketCopia copia, int ancho = AnchoDefault)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
@@ -106,7 +106,7 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string Corte(Corte c, IEnumerable<RentaResumen> rentas, IEnumerable<Gasto> gastos, string usuario, int ancho = 0)
+    public static string Corte(Corte c, IEnumerable<RentaResumen> rentas, IEnumerable<Gasto> gastos, string usuario, int ancho = AnchoDefault)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
@@ -147,7 +147,7 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string CuentasPorCobrar(IEnumerable<CuentaPorCobrar> cuentas, int ancho = 0)
+    public static string CuentasPorCobrar(IEnumerable<CuentaPorCobrar> cuentas, int ancho = AnchoDefault)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
@@ -175,7 +175,7 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string ListaPreparacion(IEnumerable<Pedido> pedidos, string filtro, int ancho = 0)
+    public static string ListaPreparacion(IEnumerable<Pedido> pedidos, string filtro, int ancho = AnchoDefault)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();
@@ -205,7 +205,7 @@ public static class TicketBuilder
         return sb.ToString();
     }
 
-    public static string CorteTurno(CorteTurno c, IEnumerable<RentaResumen> rentas, IEnumerable<Gasto> gastos, int ancho = 0)
+    public static string CorteTurno(CorteTurno c, IEnumerable<RentaResumen> rentas, IEnumerable<Gasto> gastos, int ancho = AnchoDefault)
     {
         if (ancho <= 0) ancho = ShopInfo.AnchoTicket;
         var sb = new StringBuilder();

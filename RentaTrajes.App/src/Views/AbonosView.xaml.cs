@@ -179,8 +179,8 @@ public partial class AbonosView : UserControl
         var cliente = _actual.Cliente;
         // Both copies carry the same data and differ only in the copy marker, which gives the
         // two-copy receipt.
-        var copiaCliente = TicketBuilder.Abono(renta, cliente, monto, nuevoSaldo, TicketCopia.Cliente, 0);
-        var copiaNegocio = TicketBuilder.Abono(renta, cliente, monto, nuevoSaldo, TicketCopia.Tienda, 0);
+        var copiaCliente = TicketBuilder.Abono(renta, cliente, monto, nuevoSaldo, TicketCopia.Cliente, TicketBuilder.AnchoDefault);
+        var copiaNegocio = TicketBuilder.Abono(renta, cliente, monto, nuevoSaldo, TicketCopia.Tienda, TicketBuilder.AnchoDefault);
         var win = new TicketPreviewWindow(
             $"Abono · Folio {renta.Folio} · Saldo {nuevoSaldo:C0}",
             new[] { copiaCliente, copiaNegocio }, null, null) { Owner = Window.GetWindow(this) };
@@ -203,8 +203,8 @@ public partial class AbonosView : UserControl
         var pagado = _actual.Pagado;
         // A reprint builds the full rental ticket with the amount paid so far, not a payment
         // ticket.
-        var copiaCliente = TicketBuilder.Renta(renta, cliente, pagado, TicketCopia.Cliente, 0);
-        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pagado, TicketCopia.Tienda, 0);
+        var copiaCliente = TicketBuilder.Renta(renta, cliente, pagado, TicketCopia.Cliente, TicketBuilder.AnchoDefault);
+        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pagado, TicketCopia.Tienda, TicketBuilder.AnchoDefault);
         var win = new TicketPreviewWindow(
             $"Ticket · Folio {renta.Folio} · Saldo {_actual.Saldo:C0}",
             new[] { copiaCliente, copiaNegocio }, renta.Folio, null)

@@ -349,8 +349,8 @@ public partial class NuevaRentaView : UserControl
 
     private ResultadoPreview Imprimir(string titulo, Renta renta, Cliente cliente, decimal pago, System.Func<bool>? commit = null)
     {
-        var copiaCliente = TicketBuilder.Renta(renta, cliente, pago, TicketCopia.Cliente, 0);
-        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pago, TicketCopia.Tienda, 0);
+        var copiaCliente = TicketBuilder.Renta(renta, cliente, pago, TicketCopia.Cliente, TicketBuilder.AnchoDefault);
+        var copiaNegocio = TicketBuilder.Renta(renta, cliente, pago, TicketCopia.Tienda, TicketBuilder.AnchoDefault);
         var preview = new TicketPreviewWindow(titulo, new[] { copiaCliente, copiaNegocio }, renta.Folio, commit) { Owner = Window.GetWindow(this) };
         preview.ShowDialog();
         return preview.Resultado;

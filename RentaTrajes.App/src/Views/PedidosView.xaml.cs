@@ -199,7 +199,7 @@ public partial class PedidosView : UserControl
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        string hoja = TicketBuilder.ListaPreparacion(_pedidos, _descripcionFiltro, 0);
+        string hoja = TicketBuilder.ListaPreparacion(_pedidos, _descripcionFiltro, TicketBuilder.AnchoDefault);
         var win = new TicketPreviewWindow("Lista de preparación", [hoja]) { Owner = Window.GetWindow(this) };
         win.ShowDialog();
     }
