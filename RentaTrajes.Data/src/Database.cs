@@ -127,7 +127,7 @@ CREATE INDEX ix_prendas_nombre ON prendas(nombre);");
         // they are in yyyy-MM-dd form.
         cmd.CommandText = @"UPDATE rentas SET estado_pedido = 'Devuelto'
 WHERE NOT (estado = $activa AND substr(fecha_renta, 1, 10) >= $hoy);";
-        cmd.Parameters.AddWithValue("$activa", 0);
+        cmd.Parameters.AddWithValue("$activa", (int)EstadoRenta.Activa);
         cmd.Parameters.AddWithValue("$hoy", hoy.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         cmd.ExecuteNonQuery();
     }
