@@ -181,10 +181,8 @@ public partial class PedidosView : UserControl
                                      Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         foreach (var estado in EstadosPedido.Flujo)
         {
-            // The status is copied to a local so each menu item's handler applies its own status.
-            EstadoPedido capturado = estado;
             var item = new MenuItem { Header = estado.ToString(), IsChecked = estado == p.Estatus };
-            item.Click += (_, _) => { _repo.ActualizarEstadoPedido(p.Id, capturado); Cargar(); };
+            item.Click += (_, _) => { _repo.ActualizarEstadoPedido(p.Id, estado); Cargar(); };
             menu.Items.Add(item);
         }
         menu.IsOpen = true;
