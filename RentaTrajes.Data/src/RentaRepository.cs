@@ -112,10 +112,9 @@ VALUES ($rid, $f, $m, $by, $ca);";
         // The reader must be closed before the helper queries run on the same connection.
         r.Close();
 
-        var rentaClienteId = renta.ClienteId;
         // If the client row is missing, a blank Cliente is returned instead of null, so callers
         // always get a non-null Cliente.
-        var cliente = CargarCliente(cn, rentaClienteId) ?? new Cliente();
+        var cliente = CargarCliente(cn, renta.ClienteId) ?? new Cliente();
 
         renta.Items = CargarItems(cn, renta.Id);
         renta.Abonos = CargarAbonos(cn, renta.Id);
