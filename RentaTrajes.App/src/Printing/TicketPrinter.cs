@@ -191,13 +191,13 @@ public static class TicketPrinter
         int barHeight = Math.Max(12, (int)Math.Round(0.32f * dpiY));
 
         using Bitmap bmp = Barcode39.Render(payload, modulo, barHeight);
-        // Despite the name, these are hundredths of an inch: pixels divided by dpi, times 100. For
-        // example, 600 px at 200 dpi gives 300.
-        float drawWidthMm = bmp.Width * 100f / dpiX;
-        float drawHeightMm = bmp.Height * 100f / dpiY;
+        // Hundredths of an inch: pixels divided by dpi, times 100. For example, 600 px at 200 dpi
+        // gives 300.
+        float drawWidthCent = bmp.Width * 100f / dpiX;
+        float drawHeightCent = bmp.Height * 100f / dpiY;
         // Centering never moves the code to the left of the start of the area, even when it is
         // wider than the area.
-        float drawLeft = left + Math.Max(0, (ancho - drawWidthMm) / 2f);
+        float drawLeft = left + Math.Max(0, (ancho - drawWidthCent) / 2f);
         float drawTop = top + 6f;
 
         // Los modos del Graphics se guardan y se restauran tras dibujar el código.
@@ -209,13 +209,13 @@ public static class TicketPrinter
         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
         g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-        g.DrawImage(bmp, drawLeft, drawTop, drawWidthMm, drawHeightMm);
+        g.DrawImage(bmp, drawLeft, drawTop, drawWidthCent, drawHeightCent);
         g.InterpolationMode = savedInterp;
         g.PixelOffsetMode = savedPixel;
         g.SmoothingMode = savedSmooth;
 
         // The cursor moves down by a 6-unit gap above, the code's height and 4 units below.
-        return drawTop + drawHeightMm + 4f - top;
+        return drawTop + drawHeightCent + 4f - top;
     }
 
     // ------------------------------------------------------------------
@@ -384,21 +384,21 @@ public static class TicketPrinter
                 string payload = Barcode39.Payload("123456");
                 int barH = Math.Max(12, (int)Math.Round(0.26f * g.DpiY));
                 using Bitmap bmp = Barcode39.Render(payload, mod, barH);
-                float anchoMm = bmp.Width * 100f / g.DpiX;
-                float altoMm = bmp.Height * 100f / g.DpiY;
+                float anchoCent = bmp.Width * 100f / g.DpiX;
+                float altoCent = bmp.Height * 100f / g.DpiY;
                 // A module width whose code would not fit the paper is skipped and leaves no gap.
-                if (anchoMm > ancho) continue;
+                if (anchoCent > ancho) continue;
                 var sInterp = g.InterpolationMode;
                 var sPixel = g.PixelOffsetMode;
                 var sSmooth = g.SmoothingMode;
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-                g.DrawImage(bmp, (ancho - anchoMm) / 2, y, anchoMm, altoMm);
+                g.DrawImage(bmp, (ancho - anchoCent) / 2, y, anchoCent, altoCent);
                 g.InterpolationMode = sInterp;
                 g.PixelOffsetMode = sPixel;
                 g.SmoothingMode = sSmooth;
-                y += altoMm + 1;
+                y += altoCent + 1;
                 g.DrawString($"grosor {mod} - 123456", fTxt, Brushes.Black,
                     new RectangleF(0, y, ancho, 14), centro);
                 y += 13;
@@ -437,12 +437,12 @@ public static class TicketPrinter
         using var fCont = AjustarFuenteProporcional(g, lineas, anchoContenido - 10, 14f, FontStyle.Bold);
 
         // The height of the heading text sets the space reserved for the heading.
-        float anchoRot = g.MeasureString("HORARIO", fRot).Height;
+        float altoRot = g.MeasureString("HORARIO", fRot).Height;
         float altoLinea = fCont.GetHeight(g);
         // The box height is 10 of padding, plus the heading, plus 3 of gap, plus one line height
         // for each schedule row.
-        float alturaCaja = 10 + anchoRot + 3 + lineas.Length * altoLinea;
-        float topIlu = top + 6; // separación sobre el recuadro
+        float alturaCaja = 10 + altoRot + 3 + lineas.Length * altoLinea;
+        float topCaja = top + 6; // separación sobre el recuadro
         // The total adds the 6 gap above and 4 below, so the measured height and the drawn height
         // always match.
         float altura = 6 + alturaCaja + 4;
@@ -450,10 +450,10 @@ public static class TicketPrinter
         if (soloMedir) return altura;
 
         using var pen = new Pen(Color.Black, 1.5f);
-        g.DrawRectangle(pen, inset, topIlu, anchoContenido, alturaCaja);
-        float y = topIlu + 5;
-        g.DrawString("HORARIO", fRot, Brushes.Black, new RectangleF(inset, y, anchoContenido, anchoRot + 2), centro);
-        y += anchoRot + 3;
+        g.DrawRectangle(pen, inset, topCaja, anchoContenido, alturaCaja);
+        float y = topCaja + 5;
+        g.DrawString("HORARIO", fRot, Brushes.Black, new RectangleF(inset, y, anchoContenido, altoRot + 2), centro);
+        y += altoRot + 3;
         foreach (string l in lineas)
         {
             g.DrawString(l, fCont, Brushes.Black, new RectangleF(inset, y, anchoContenido, altoLinea + 2), centro);
