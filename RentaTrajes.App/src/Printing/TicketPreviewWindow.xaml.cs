@@ -40,12 +40,12 @@ public partial class TicketPreviewWindow : Window
         // A blank folio is stored as null, which turns the barcode off everywhere else.
         _folioBarras = string.IsNullOrWhiteSpace(folioBarras) ? null : folioBarras;
         _commit = commit;
-        bool letra = ShopInfo.TextoDirecto;
+        bool textoDirecto = ShopInfo.TextoDirecto;
         // En modo texto directo el titulo lo dice, porque asi es como saldra impreso.
-        TxtTitulo.Text = letra ? titulo + "  ·  modo texto directo (así saldrá impreso)" : titulo;
+        TxtTitulo.Text = textoDirecto ? titulo + "  ·  modo texto directo (así saldrá impreso)" : titulo;
         // In direct-text mode each copy is shown as plain text only. The logo, barcode and opening
         // hours are skipped.
-        if (letra)
+        if (textoDirecto)
         {
             foreach (string copia in _copias)
             {
