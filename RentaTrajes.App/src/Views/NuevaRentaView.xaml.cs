@@ -210,14 +210,14 @@ public partial class NuevaRentaView : UserControl
     /// <summary>Bloquea/habilita la edición del folio mostrado.</summary>
     private void SetBloqueado(bool bloq)
     {
-        bool en = !bloq;
+        bool habilitado = !bloq;
         foreach (var c in new System.Windows.Controls.Control[] {
                 TxtNombre, TxtApellidos, TxtTel, TxtColonia, TxtEvento, TxtDireccion, DpRenta, GridItems, BtnAgregar, CmbCatalogo, TxtBuscarCliente,
                 TxtDescuento, BtnDescMoney, BtnDescPct })
-            c.IsEnabled = en;
+            c.IsEnabled = habilitado;
         // The payment box only reopens for new rentals. An edit keeps the payment locked even when
         // unlocked.
-        TxtPago.IsEnabled = en && _editRentaId == 0;
+        TxtPago.IsEnabled = habilitado && _editRentaId == 0;
         BtnGuardar.Visibility = bloq ? Visibility.Collapsed : Visibility.Visible;
         BtnLimpiar.Visibility = bloq ? Visibility.Collapsed : Visibility.Visible;
         BtnNueva.Visibility = bloq ? Visibility.Visible : Visibility.Collapsed;
